@@ -391,6 +391,9 @@ namespace CrashCatcher {
 					// cer-report-id was also present and not empty.
 					this.sent = guid != null && guid.Length > 0;
 				}
+
+				// release the connection, or later requests to the same host wait for it
+				response.Close();
 			}
 
 
