@@ -54,7 +54,14 @@ namespace CrashCatcher {
 		// destructor
 		~ErrorReport() {
 			// The finalizer still archives a packaged, unsent report that was never cleaned up.
-			CleanUp();
+			// It runs on the finalizer thread, so it calls no progress handler, and an exception
+			// here would end the process.
+			this.OnProgress = null;
+			try {
+				CleanUp();
+			} catch ( Exception ) {
+
+			}
 		}
 
 		/// <summary>
@@ -143,11 +150,14 @@ namespace CrashCatcher {
 			}
 
 			// The file name comes from the first file's last write time, or from the current time
-			// when there are no files. It follows the pattern "yyyy-MM-dd HH.mm.ss.zip", and
-			// File.Create replaces any file that already has that name.
+			// when there are no files. It follows the pattern "yyyy-MM-dd HH.mm.ss.zip"; a name
+			// another kept report already has gets a number, so that report isn't replaced.
 			DateTime time = files.Length > 0 && files[0].Exists ? files[0].LastWriteTime : DateTime.Now;
 			string name = time.ToString( "yyyy-MM-dd HH.mm.ss" );
 			string pathName = System.IO.Path.Combine( di.FullName, name + ".zip" );
+			for ( int n = 2; File.Exists( pathName ); n++ ) {
+				pathName = System.IO.Path.Combine( di.FullName, name + " (" + n + ").zip" );
+			}
 
 			return pathName;
 		}

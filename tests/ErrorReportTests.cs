@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
 using CrashCatcher.Stubs;
@@ -124,6 +125,26 @@ namespace CrashCatcher.Tests {
 			kept.Delete();
 			r.CleanUp();
 			Assert.Empty( r.GetUnsentPackages() );
+
+			// a report that nothing holds is kept by the finalizer, with no progress callbacks on
+			// its thread, beside a kept report of the same name
+			kept = KeptReport( NewReport( null, "a.log" ) );
+			byte[] bytes = File.ReadAllBytes( kept.FullName );
+			List<int> steps = new List<int>();
+			DropBuiltReport( steps );
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Assert.Equal( 2, r.GetUnsentPackages().Length );
+			Assert.Equal( bytes, File.ReadAllBytes( kept.FullName ) );
+			Assert.Empty( steps );
+		}
+
+		[MethodImpl( MethodImplOptions.NoInlining )]
+		void DropBuiltReport( List<int> steps ) {
+			ErrorReport r = NewReport( null, "a.log" );
+			this.reports.Remove( r );
+			r.BuildReport();
+			r.OnProgress += p => steps.Add( p.progress );
 		}
 
 		[Fact]
