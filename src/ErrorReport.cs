@@ -370,9 +370,9 @@ namespace CrashCatcher {
 					// would lose data.
 				}
 
-				// A due time of 0 with period -1 fires the callback one last time at once and then
-				// stops it before the timer is disposed.
-				timer.Change( 0, -1 );
+				// Stop the ticks before the timer is disposed, so no late tick adds to the progress
+				// set below.
+				timer.Change( Timeout.Infinite, Timeout.Infinite );
 			}
 
 			// This is true only when GetResponse returned without throwing, so response is not
@@ -488,7 +488,7 @@ namespace CrashCatcher {
 		}
 
 		void OnRequestTimer( object state ) {
-			progress += 2;
+			Interlocked.Add( ref this.progress, 2 );
 
 		}
 
