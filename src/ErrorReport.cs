@@ -389,9 +389,9 @@ namespace CrashCatcher {
 					this.followUpURL = new Uri( response.Headers["cer-report-url"] );
 				}
 
-				string guid = response.Headers["cer-report-id"];
-				if ( guid != null ) {
-					int.TryParse( guid, out this.trackingId );
+				string trackingId = response.Headers["cer-report-id"];
+				if ( trackingId != null ) {
+					int.TryParse( trackingId, out this.trackingId );
 				}
 
 				string reportId = response.Headers["cer-report-guid"];
@@ -399,7 +399,7 @@ namespace CrashCatcher {
 					Guid rid = new Guid( reportId );
 					// When the server sends cer-report-guid, the report counts as sent only if
 					// cer-report-id was also present and not empty.
-					this.sent = guid != null && guid.Length > 0;
+					this.sent = trackingId != null && trackingId.Length > 0;
 				}
 
 				// release the connection, or later requests to the same host wait for it
