@@ -386,7 +386,7 @@ namespace CrashCatcher {
 				// read the response data, etc.
 				string url = response.Headers["cer-report-url"];
 				if ( url != null ) {
-					this.followUpURL = new Uri( response.Headers["cer-report-url"] );
+					this.followUpURL = new Uri( url );
 				}
 
 				string trackingId = response.Headers["cer-report-id"];
@@ -460,8 +460,7 @@ namespace CrashCatcher {
 						// only web pages are opened as follow ups
 						return;
 					}
-					string uri = this.followUpURL.AbsoluteUri;
-					Process.Start( uri );
+					Process.Start( this.followUpURL.AbsoluteUri );
 				}
 			}
 		}
